@@ -73,7 +73,7 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe int cw(CGetHtmlThumb* pThumb)
+    internal static unsafe int RenderThumbnail(CGetHtmlThumb* pThumb)
     {
         byte* fields = (byte*)pThumb;
         string url = new string(*(char**)fields);
@@ -173,7 +173,7 @@ internal partial class Module1
     }
 
     // EnumWindows callback: finds an error dialog of this process and the window to act on; 0 stops.
-    internal static unsafe int bb(HWND__* hwnd, int lParam)
+    internal static unsafe int FindErrorWindow(HWND__* hwnd, int lParam)
     {
         uint processId = 0u;
         GetWindowThreadProcessId(hwnd, &processId);

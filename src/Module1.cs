@@ -282,9 +282,9 @@ internal partial class Module1
         *(int*)(fields + 556) = HeightWnd;
         *(long*)(fields + 528) = JPEGQuality;
         *(fields + 632) = bNoJpegingThumb;
-        // Returns -1 for bad input, -2 for allocation failure, and otherwise whatever cw returns.
-        // Only 1 counts as success.
-        int result = cw(thumb);
+        // Returns -1 for bad input, -2 for allocation failure, and otherwise whatever
+        // RenderThumbnail returns. Only 1 counts as success.
+        int result = RenderThumbnail(thumb);
         // On success, ownership of the HTML buffer passes to the caller. On any other result the
         // out-parameters stay null and 0.
         if (result == 1)
@@ -292,7 +292,7 @@ internal partial class Module1
             *pHTMLBody = *(sbyte**)(fields + 544);
             *LenHTMLBody = *(int*)(fields + 540);
         }
-        // The URL copy and the block are always released here, whatever cw returned.
+        // The URL copy and the block are always released here, whatever RenderThumbnail returned.
         CoTaskMemFree(*(void**)fields);
         delete(thumb);
         return result;
@@ -326,7 +326,7 @@ internal partial class Module1
                 _g_FlVistaTypeError = 0;
                 // EnumWindows returns 0 when the callback stops the enumeration early, which is
                 // taken to mean the callback found a matching window and stored it.
-                if (EnumWindows(bb, 0) == 0 && _hwnd_WebBrowserError != null)
+                if (EnumWindows(FindErrorWindow, 0) == 0 && _hwnd_WebBrowserError != null)
                 {
                     if (_g_FlVistaTypeError != 0)
                     {
