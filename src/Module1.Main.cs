@@ -88,8 +88,7 @@ internal partial class Module1
         _h_MonitorThreadFinished = CreateEventW(null, 1, 0, null);
         int* stopFlag = (int*)@new(4u);
         *stopFlag = 0;
-        IntPtr monitorParam = (IntPtr)stopFlag;
-        new Thread(() => WebBrowserMonitorProc((void*)monitorParam)).Start();
+        new Thread(() => WebBrowserMonitorProc(stopFlag)).Start();
         Form form = new Form();
         try
         {
