@@ -213,8 +213,7 @@ internal partial class Module1
         _p_URL = (char*)_pCData;
         // The URL length is in chars, so ×2 gives bytes and +2 skips the wide terminator.
         _p_WorkFile = (sbyte*)((byte*)_pCData + lstrlenW((char*)_pCData) * 2 + 2);
-        sbyte* workFile = _p_WorkFile;
-        pos = workFile + lstrlenA(workFile) + 1;
+        pos = _p_WorkFile + lstrlenA(_p_WorkFile) + 1;
         _g_WidthWnd = *(ushort*)pos;
         pos += 2;
         _g_HeightWnd = *(ushort*)pos;
