@@ -1,6 +1,5 @@
 /* Stand-in for the Windows API (kernel32, user32, ole32) under Mono off Windows; it is not Windows.
- * Only the functions that Program calls, each doing its work in this process. A named CreateMutexA is a
- * file in the temp folder, so that another process can make it; windows are a table in this process. */
+ * Only the functions that Program calls, each doing its work in this process. */
 #include <errno.h>
 #include <fcntl.h>
 #include <pthread.h>
@@ -23,8 +22,8 @@ int lstrlenA(const char *s) { return s ? (int)strlen(s) : 0; }
 int lstrlenW(const WCHAR *s) { int n = 0; while (s && s[n]) n++; return n; }
 char *lstrcpyA(char *to, const char *from) { return strcpy(to, from); }
 WCHAR *lstrcpyW(WCHAR *to, const WCHAR *from) { return memcpy(to, from, (lstrlenW(from) + 1) * sizeof(WCHAR)); }
-int lstrcmpA(const char *a, const char *b) { int r = strcmp(a, b); return (r > 0) - (r < 0); }
-int lstrcmpiA(const char *a, const char *b) { int r = strcasecmp(a, b); return (r > 0) - (r < 0); }
+int lstrcmpA(const char *a, const char *b) { return strcmp(a, b); }
+int lstrcmpiA(const char *a, const char *b) { return strcasecmp(a, b); }
 
 /* The ANSI code page (0) is UTF-8 here. Length -1 takes the terminator too; 0 when the result does not fit. */
 int MultiByteToWideChar(unsigned codePage, unsigned flags, const char *from, int length, WCHAR *to, int size)
@@ -41,7 +40,7 @@ int MultiByteToWideChar(unsigned codePage, unsigned flags, const char *from, int
         WCHAR units[2] = { (WCHAR)c };
         if (count == 2) units[0] = (WCHAR)(0xD7C0 + (c >> 10)), units[1] = (WCHAR)(0xDC00 | (c & 0x3FF));
         if (size) {
-            if (n + count > size) { last_error = 122; return 0; } /* ERROR_INSUFFICIENT_BUFFER */
+            if (n + count > size) return 0;
             memcpy(to + n, units, count * sizeof(WCHAR));
         }
         n += count;
@@ -111,7 +110,8 @@ unsigned WaitForSingleObject(void *handle, unsigned ms)
     return signalled ? 0 : 258;
 }
 
-/* A named object is a file of that name in the temp folder; if it exists, GetLastError gives 183. */
+/* A named object is a file of that name in the temp folder, so another process can make it;
+ * if it exists, GetLastError gives 183. */
 void *CreateMutexA(void *security, int initialOwner, const char *name)
 {
     Mutex *m = calloc(1, sizeof *m);
