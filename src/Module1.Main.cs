@@ -24,7 +24,7 @@ internal partial class Module1
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern int EnumWindows(WNDENUMPROC p0, int p1);
+    public static extern int EnumWindows(WNDENUMPROC enumProc, int lParam);
 
     // The parameter block and what GetCommandLineParameters decodes from it.
     internal static unsafe void* _pCData;

@@ -9,43 +9,43 @@ internal partial class Module1
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void Sleep(uint p0);
+    public static extern void Sleep(uint milliseconds);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int GetDlgCtrlID(HWND__* p0);
+    public static extern unsafe int GetDlgCtrlID(HWND__* hwnd);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int lstrcmpiA(sbyte* p0, sbyte* p1);
+    public static extern unsafe int lstrcmpiA(sbyte* string1, sbyte* string2);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe HWND__* GetWindow(HWND__* p0, uint p1);
+    public static extern unsafe HWND__* GetWindow(HWND__* hwnd, uint command);
 
     [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* strstr(sbyte* p0, sbyte* p1);
+    public static extern unsafe sbyte* strstr(sbyte* text, sbyte* pattern);
 
     [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int _memicmp(void* p0, void* p1, uint p2);
+    public static extern unsafe int _memicmp(void* buffer1, void* buffer2, uint count);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe HWND__* GetParent(HWND__* p0);
+    public static extern unsafe HWND__* GetParent(HWND__* hwnd);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int lstrcmpA(sbyte* p0, sbyte* p1);
+    public static extern unsafe int lstrcmpA(sbyte* string1, sbyte* string2);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int GetClassNameA(HWND__* p0, sbyte* p1, int p2);
+    public static extern unsafe int GetClassNameA(HWND__* hwnd, sbyte* className, int maxCount);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint GetWindowThreadProcessId(HWND__* p0, uint* p1);
+    public static extern unsafe uint GetWindowThreadProcessId(HWND__* hwnd, uint* processId);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
@@ -53,7 +53,7 @@ internal partial class Module1
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int SetThreadPriority(void* p0, int p1);
+    public static extern unsafe int SetThreadPriority(void* thread, int priority);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
@@ -61,7 +61,7 @@ internal partial class Module1
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* CreateMutexA(_SECURITY_ATTRIBUTES* p0, int p1, sbyte* p2);
+    public static extern unsafe void* CreateMutexA(_SECURITY_ATTRIBUTES* attributes, int initialOwner, sbyte* name);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
@@ -69,99 +69,99 @@ internal partial class Module1
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* lstrcpyA(sbyte* p0, sbyte* p1);
+    public static extern unsafe sbyte* lstrcpyA(sbyte* to, sbyte* from);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe char* lstrcpyW(char* p0, char* p1);
+    public static extern unsafe char* lstrcpyW(char* to, char* from);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int MultiByteToWideChar(uint p0, uint p1, sbyte* p2, int p3, char* p4, int p5);
+    public static extern unsafe int MultiByteToWideChar(uint codePage, uint flags, sbyte* from, int length, char* to, int size);
 
     [DllImport("msvcrt.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void delete(void* p0);
+    public static extern unsafe void delete(void* block);
 
     [DllImport("msvcrt.dll", EntryPoint = "malloc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* @new(uint p0);
+    public static extern unsafe void* @new(uint size);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int SetEvent(void* p0);
+    public static extern unsafe int SetEvent(void* handle);
 
     [DllImport("ole32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void CoTaskMemFree(void* p0);
+    public static extern unsafe void CoTaskMemFree(void* block);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe HWND__* CreateWindowExW(uint p0, char* p1, char* p2, uint p3, int p4, int p5, int p6, int p7, HWND__* p8, HMENU__* p9, HINSTANCE__* p10, void* p11);
+    public static extern unsafe HWND__* CreateWindowExW(uint exStyle, char* className, char* windowName, uint style, int x, int y, int width, int height, HWND__* parent, HMENU__* menu, HINSTANCE__* instance, void* param);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe ushort RegisterClassExW(tagWNDCLASSEXW* p0);
+    public static extern unsafe ushort RegisterClassExW(tagWNDCLASSEXW* windowClass);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe HICON__* LoadCursorW(HINSTANCE__* p0, char* p1);
+    public static extern unsafe HICON__* LoadCursorW(HINSTANCE__* instance, char* cursorName);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int lstrlenA(sbyte* p0);
+    public static extern unsafe int lstrlenA(sbyte* text);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int lstrlenW(char* p0);
+    public static extern unsafe int lstrlenW(char* text);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int DefWindowProcW(HWND__* p0, uint p1, uint p2, int p3);
+    public static extern unsafe int DefWindowProcW(HWND__* hwnd, uint message, uint wParam, int lParam);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint WaitForSingleObject(void* p0, uint p1);
+    public static extern unsafe uint WaitForSingleObject(void* handle, uint milliseconds);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int PostMessageW(HWND__* p0, uint p1, uint p2, int p3);
+    public static extern unsafe int PostMessageW(HWND__* hwnd, uint message, uint wParam, int lParam);
 
     [DllImport("ole32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* CoTaskMemAlloc(uint p0);
+    public static extern unsafe void* CoTaskMemAlloc(uint size);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void PostQuitMessage(int p0);
+    public static extern void PostQuitMessage(int exitCode);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int DestroyWindow(HWND__* p0);
+    public static extern unsafe int DestroyWindow(HWND__* hwnd);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int CloseHandle(void* p0);
+    public static extern unsafe int CloseHandle(void* handle);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int KillTimer(HWND__* p0, uint p1);
+    public static extern unsafe int KillTimer(HWND__* hwnd, uint timerId);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int DispatchMessageW(tagMSG* p0);
+    public static extern unsafe int DispatchMessageW(tagMSG* message);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int TranslateMessage(tagMSG* p0);
+    public static extern unsafe int TranslateMessage(tagMSG* message);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int GetMessageW(tagMSG* p0, HWND__* p1, uint p2, uint p3);
+    public static extern unsafe int GetMessageW(tagMSG* message, HWND__* hwnd, uint filterMin, uint filterMax);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* CreateEventW(_SECURITY_ATTRIBUTES* p0, int p1, int p2, char* p3);
+    public static extern unsafe void* CreateEventW(_SECURITY_ATTRIBUTES* attributes, int manualReset, int initialState, char* name);
 
     [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
@@ -169,19 +169,19 @@ internal partial class Module1
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int SendMessageW(HWND__* p0, uint p1, uint p2, int p3);
+    public static extern unsafe int SendMessageW(HWND__* hwnd, uint message, uint wParam, int lParam);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int IsWindow(HWND__* p0);
+    public static extern unsafe int IsWindow(HWND__* hwnd);
 
     [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int _wtoi(char* p0);
+    public static extern unsafe int _wtoi(char* text);
 
     [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int LoadStringW(HINSTANCE__* p0, uint p1, char* p2, int p3);
+    public static extern unsafe int LoadStringW(HINSTANCE__* instance, uint id, char* buffer, int bufferMax);
 
     internal static unsafe int GetCommandLineParameters()
     {
